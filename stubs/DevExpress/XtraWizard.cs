@@ -125,8 +125,8 @@ namespace DevExpress.XtraWizard
 
 		internal void ShowInWizard(bool shown)
 		{
-			if (base.Visible != shown)
-				base.Visible = shown;
+			// Set always: the getter reads false while the form is still hidden.
+			base.Visible = shown;
 		}
 
 		internal void RaisePageValidating(WizardPageValidatingEventArgs e)
@@ -539,7 +539,7 @@ namespace DevExpress.XtraWizard
 			{
 				BaseWizardPage page = c as BaseWizardPage;
 				if (page != null)
-					page.ShowInWizard(page == current);
+					page.ShowInWizard(page == current && Visible);
 			}
 			btnPrev.Text = previousText;
 			btnCancel.Text = cancelText;
@@ -551,6 +551,16 @@ namespace DevExpress.XtraWizard
 				btnNext.Text = nextText;
 			PerformLayout();
 			Invalidate();
+		}
+
+		/// <summary>
+		/// The current page is shown only once the wizard is on screen: a page shown while its form is
+		/// still hidden is scaled again when the form loads, and its anchored controls overlap.
+		/// </summary>
+		protected override void OnVisibleChanged(EventArgs e)
+		{
+			base.OnVisibleChanged(e);
+			UpdateView();
 		}
 
 		protected override void OnControlAdded(ControlEventArgs e)

@@ -141,6 +141,28 @@ namespace CryptEC.Tests
 		}
 
 		[Fact]
+		public void RecipientChoiceAddsTheCertificateChosenFromOtherPeoplesStore()
+		{
+			string[] listed = null;
+			using (FrmWizard w = new FrmWizard(2))
+			using (new TestUi(f =>
+			{
+				RadioGroup store = TestUi.Field<RadioGroup>(f, "RGStore");
+				store.SelectedIndex = 1;
+				listed = TestUi.Field<List<CertItem>>(f, "certlist").ConvertAll(c => c.OwnerName + " " + c.Storagename).ToArray();
+				TestUi.Field<SimpleButton>(f, "btnOk").PerformClick();
+			}))
+			{
+				TestUi.Call(w, "btnAddCertDest_Click", null, EventArgs.Empty);
+
+				Assert.Equal(new[] { "Recipient Test AddressBook" }, listed);
+				CertItem added = TestUi.Field<List<CertItem>>(w, "certdestlist")[0];
+				Assert.Equal("Recipient Test", added.OwnerName);
+				Assert.Equal("AddressBook", added.Storagename);
+			}
+		}
+
+		[Fact]
 		public void RefusedRegistrationLeavesTheProductUnregistered()
 		{
 			TestUi.Register(null);

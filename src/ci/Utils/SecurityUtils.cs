@@ -520,9 +520,9 @@ namespace ci.Utils
             {
                 X509Store store = new X509Store(sName);
                 store.Open(OpenFlags.OpenExistingOnly);
-                // The collection stays usable after the store is closed. Returns null when opening
-                // fails.
-                certList = store.Certificates;
+                // A copy is kept, because Mono clears the store's own collection on Close. Returns
+                // null when opening fails.
+                certList = new X509Certificate2Collection(store.Certificates);
                 store.Close();
             }
             catch (CryptographicException e)
