@@ -375,30 +375,6 @@ namespace DevExpress.XtraEditors.Controls
 				Items.Add(item);
 			owner.ButtonsChanged();
 		}
-
-		protected override void InsertItem(int index, EditorButton item)
-		{
-			base.InsertItem(index, item);
-			owner.ButtonsChanged();
-		}
-
-		protected override void SetItem(int index, EditorButton item)
-		{
-			base.SetItem(index, item);
-			owner.ButtonsChanged();
-		}
-
-		protected override void RemoveItem(int index)
-		{
-			base.RemoveItem(index);
-			owner.ButtonsChanged();
-		}
-
-		protected override void ClearItems()
-		{
-			base.ClearItems();
-			owner.ButtonsChanged();
-		}
 	}
 
 	public class RadioGroupItem
@@ -426,30 +402,6 @@ namespace DevExpress.XtraEditors.Controls
 		{
 			foreach (RadioGroupItem item in items)
 				Items.Add(item);
-			owner.ItemsChanged();
-		}
-
-		protected override void InsertItem(int index, RadioGroupItem item)
-		{
-			base.InsertItem(index, item);
-			owner.ItemsChanged();
-		}
-
-		protected override void SetItem(int index, RadioGroupItem item)
-		{
-			base.SetItem(index, item);
-			owner.ItemsChanged();
-		}
-
-		protected override void RemoveItem(int index)
-		{
-			base.RemoveItem(index);
-			owner.ItemsChanged();
-		}
-
-		protected override void ClearItems()
-		{
-			base.ClearItems();
 			owner.ItemsChanged();
 		}
 	}

@@ -247,35 +247,10 @@ namespace DevExpress.XtraGrid.Views.Grid
 {
 	public class GridOptionsBehavior
 	{
-		private DefaultBoolean allowAddRows = DefaultBoolean.Default;
-		private DefaultBoolean allowDeleteRows = DefaultBoolean.Default;
-		private bool autoPopulateColumns = true;
-		private bool editable = true;
-
-		public DefaultBoolean AllowAddRows
-		{
-			get { return allowAddRows; }
-			set { allowAddRows = value; }
-		}
-
-		public DefaultBoolean AllowDeleteRows
-		{
-			get { return allowDeleteRows; }
-			set { allowDeleteRows = value; }
-		}
-
-		public bool AutoPopulateColumns
-		{
-			get { return autoPopulateColumns; }
-			set { autoPopulateColumns = value; }
-		}
-
-		public bool Editable
-		{
-			get { return editable; }
-			set { editable = value; }
-		}
-
+		public DefaultBoolean AllowAddRows { get; set; }
+		public DefaultBoolean AllowDeleteRows { get; set; }
+		public bool AutoPopulateColumns { get; set; }
+		public bool Editable { get; set; }
 		public bool ReadOnly { get; set; }
 	}
 
@@ -286,27 +261,9 @@ namespace DevExpress.XtraGrid.Views.Grid
 
 	public class GridOptionsView
 	{
-		private bool columnAutoWidth = true;
-		private bool showGroupPanel = true;
-		private bool showIndicator = true;
-
-		public bool ColumnAutoWidth
-		{
-			get { return columnAutoWidth; }
-			set { columnAutoWidth = value; }
-		}
-
-		public bool ShowGroupPanel
-		{
-			get { return showGroupPanel; }
-			set { showGroupPanel = value; }
-		}
-
-		public bool ShowIndicator
-		{
-			get { return showIndicator; }
-			set { showIndicator = value; }
-		}
+		public bool ColumnAutoWidth { get; set; }
+		public bool ShowGroupPanel { get; set; }
+		public bool ShowIndicator { get; set; }
 	}
 
 	/// <summary>

@@ -54,34 +54,11 @@ namespace DevExpress.XtraWizard
 		public void AddRange(BaseWizardPage[] pages)
 		{
 			foreach (BaseWizardPage page in pages)
+			{
 				Add(page);
-		}
-
-		protected override void InsertItem(int index, BaseWizardPage item)
-		{
-			base.InsertItem(index, item);
-			if (item.Parent != owner)
-				owner.Controls.Add(item);
-			owner.UpdateView();
-		}
-
-		protected override void SetItem(int index, BaseWizardPage item)
-		{
-			base.SetItem(index, item);
-			if (item.Parent != owner)
-				owner.Controls.Add(item);
-			owner.UpdateView();
-		}
-
-		protected override void RemoveItem(int index)
-		{
-			base.RemoveItem(index);
-			owner.UpdateView();
-		}
-
-		protected override void ClearItems()
-		{
-			base.ClearItems();
+				if (page.Parent != owner)
+					owner.Controls.Add(page);
+			}
 			owner.UpdateView();
 		}
 	}
@@ -171,17 +148,21 @@ namespace DevExpress.XtraWizard
 		}
 	}
 
-	public class WelcomeWizardPage : BaseWizardPage
+	/// <summary>
+	/// The welcome and completion pages: painted over the whole wizard beside its image, with a main
+	/// text and ProceedText.
+	/// </summary>
+	public class ExteriorWizardPage : BaseWizardPage
 	{
-		private string introductionText = "";
+		private string mainText = "";
 		private string proceedText = "";
 
-		public string IntroductionText
+		protected string MainText
 		{
-			get { return introductionText; }
+			get { return mainText; }
 			set
 			{
-				introductionText = value;
+				mainText = value;
 				Invalidate();
 			}
 		}
@@ -204,7 +185,16 @@ namespace DevExpress.XtraWizard
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			base.OnPaint(e);
-			PaintTexts(e.Graphics, introductionText, proceedText);
+			PaintTexts(e.Graphics, mainText, proceedText);
+		}
+	}
+
+	public class WelcomeWizardPage : ExteriorWizardPage
+	{
+		public string IntroductionText
+		{
+			get { return MainText; }
+			set { MainText = value; }
 		}
 	}
 
@@ -224,40 +214,12 @@ namespace DevExpress.XtraWizard
 		}
 	}
 
-	public class CompletionWizardPage : BaseWizardPage
+	public class CompletionWizardPage : ExteriorWizardPage
 	{
-		private string finishText = "";
-		private string proceedText = "";
-
 		public string FinishText
 		{
-			get { return finishText; }
-			set
-			{
-				finishText = value;
-				Invalidate();
-			}
-		}
-
-		public string ProceedText
-		{
-			get { return proceedText; }
-			set
-			{
-				proceedText = value;
-				Invalidate();
-			}
-		}
-
-		internal override bool IsExterior
-		{
-			get { return true; }
-		}
-
-		protected override void OnPaint(PaintEventArgs e)
-		{
-			base.OnPaint(e);
-			PaintTexts(e.Graphics, finishText, proceedText);
+			get { return MainText; }
+			set { MainText = value; }
 		}
 	}
 

@@ -115,6 +115,26 @@ namespace CryptEC.Tests
 		}
 
 		[Fact]
+		public void FileListRemovesTheSelectedFilesThenClears()
+		{
+			string dir = TestUi.Folder("a.txt", "1", "b.txt", "2", "c.txt", "3");
+			using (FrmWizard w = new FrmWizard(1))
+			{
+				w.Preparefile(Path.Combine(dir, "a.txt") + "|" + Path.Combine(dir, "b.txt") + "|" + Path.Combine(dir, "c.txt"));
+				List<FilesItem> files = TestUi.Field<List<FilesItem>>(w, "filelist");
+				DevExpress.XtraGrid.Views.Grid.GridView view = TestUi.Field<DevExpress.XtraGrid.Views.Grid.GridView>(w, "GVFiles");
+				view.SelectRow(0);
+				view.SelectRow(2);
+
+				TestUi.Call(w, "BtnDelFile_Click", null, EventArgs.Empty);
+				Assert.Equal(new[] { "b.txt" }, files.ConvertAll(f => f.filename));
+				TestUi.Call(w, "BtnClearFiles_Click", null, EventArgs.Empty);
+				Assert.Empty(files);
+				Assert.False(TestUi.Field<SimpleButton>(w, "BtnDelFile").Enabled);
+			}
+		}
+
+		[Fact]
 		public void HideModeStartOpensTheFilePageWithTheFilesAndCancelEndsIt()
 		{
 			string dir = TestUi.Folder("a.sig", "1", "b.sig", "2");
