@@ -77,9 +77,25 @@ EOF
 start=$(date -u -d yesterday +%y%m%d%H%M%SZ)
 end=$(date -u -d '+5 years' +%y%m%d%H%M%SZ)
 
+# Mono drops a certificate's private key when a key number is shorter than its full length (a
+# first byte of zero, e.g. in the private exponent): full_length KEY tells whether none is.
+full_length() {
+    openssl rsa -in "$1" -noout -text 2>/dev/null | awk '
+        /^[a-zA-Z]/ { name = $1; sub(":", "", name); next }
+        { gsub(/[ :]/, ""); hex[name] = hex[name] $0 }
+        END {
+            for (n in hex) { h = hex[n]; sub(/^00/, "", h); len[n] = length(h) }
+            exit !(len["privateExponent"] == 512 && len["prime1"] == 256 && len["prime2"] == 256 &&
+                len["exponent1"] == 256 && len["exponent2"] == 256 && len["coefficient"] == 256)
+        }'
+}
+
 # issue NAME SUBJECT EXTENSIONS [selfsign]
 issue() {
     run openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out "$1.key"
+    while ! full_length "$1.key"; do
+        run openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out "$1.key"
+    done
     run openssl req -new -config ca.cnf -key "$1.key" -subj "$2" -out "$1.csr"
     if [ "${4:-}" = selfsign ]; then
         run openssl ca -batch -config ca.cnf -selfsign -keyfile ca.key -in "$1.csr" -out "$1.pem" \

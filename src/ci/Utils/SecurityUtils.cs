@@ -298,7 +298,7 @@ namespace ci.Utils
         /// <returns></returns>
         public static string GetName(X509Certificate2 cert)
         {
-            string value = cert.SubjectName.Oid.Value;
+            string value = cert.SubjectName.Name;
             return value;
         }
 
