@@ -9,4 +9,7 @@ out=$PWD/tests/CryptEC.Tests/bin/Release/net48
 export HOME=$(mktemp -d)
 bash stubs/make-certs.sh "$HOME/certs"
 cd "$out"
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" CryptEC.Tests.dll -noshadow
+xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" CryptEC.Tests.dll -noshadow \
+	-xml "$HOME/results.xml"
+count() { grep -o "<assembly [^>]*" "$HOME/results.xml" | grep -o " $1=\"[0-9]*\"" | grep -o "[0-9]*"; }
+echo "$(count passed) passed, $(count failed) failed"

@@ -54,7 +54,7 @@ namespace CryptEC
 			// 
 			this.btnMode1.Location = new System.Drawing.Point(12, 12);
 			this.btnMode1.Name = "btnMode1";
-			this.btnMode1.Size = new System.Drawing.Size(260, 27);
+			this.btnMode1.Size = new System.Drawing.Size(296, 27);
 			this.btnMode1.TabIndex = 0;
 			this.btnMode1.Tag = 1;
 			this.btnMode1.Text = "Подпись файлов";
@@ -64,7 +64,7 @@ namespace CryptEC
 			// 
 			this.btnMode2.Location = new System.Drawing.Point(12, 45);
 			this.btnMode2.Name = "btnMode2";
-			this.btnMode2.Size = new System.Drawing.Size(260, 27);
+			this.btnMode2.Size = new System.Drawing.Size(296, 27);
 			this.btnMode2.TabIndex = 1;
 			this.btnMode2.Tag = 2;
 			this.btnMode2.Text = "Шифрование файлов";
@@ -74,7 +74,7 @@ namespace CryptEC
 			// 
 			this.btnMode3.Location = new System.Drawing.Point(12, 78);
 			this.btnMode3.Name = "btnMode3";
-			this.btnMode3.Size = new System.Drawing.Size(260, 27);
+			this.btnMode3.Size = new System.Drawing.Size(296, 27);
 			this.btnMode3.TabIndex = 2;
 			this.btnMode3.Tag = 3;
 			this.btnMode3.Text = "Проверка подписи файлов";
@@ -84,7 +84,7 @@ namespace CryptEC
 			// 
 			this.btnMode4.Location = new System.Drawing.Point(12, 111);
 			this.btnMode4.Name = "btnMode4";
-			this.btnMode4.Size = new System.Drawing.Size(260, 27);
+			this.btnMode4.Size = new System.Drawing.Size(296, 27);
 			this.btnMode4.TabIndex = 3;
 			this.btnMode4.Tag = 4;
 			this.btnMode4.Text = "Расшифровка файлов";
@@ -94,7 +94,7 @@ namespace CryptEC
 			// 
 			this.btnMode5.Location = new System.Drawing.Point(12, 144);
 			this.btnMode5.Name = "btnMode5";
-			this.btnMode5.Size = new System.Drawing.Size(260, 27);
+			this.btnMode5.Size = new System.Drawing.Size(296, 27);
 			this.btnMode5.TabIndex = 4;
 			this.btnMode5.Tag = 5;
 			this.btnMode5.Text = "Подпись и шифрование файлов";
@@ -104,7 +104,7 @@ namespace CryptEC
 			// 
 			this.btnMode6.Location = new System.Drawing.Point(12, 177);
 			this.btnMode6.Name = "btnMode6";
-			this.btnMode6.Size = new System.Drawing.Size(260, 27);
+			this.btnMode6.Size = new System.Drawing.Size(296, 27);
 			this.btnMode6.TabIndex = 5;
 			this.btnMode6.Tag = 6;
 			this.btnMode6.Text = "Подготовка файлов деклараций";
@@ -114,7 +114,7 @@ namespace CryptEC
 			// 
 			this.btnMode7.Location = new System.Drawing.Point(12, 210);
 			this.btnMode7.Name = "btnMode7";
-			this.btnMode7.Size = new System.Drawing.Size(260, 27);
+			this.btnMode7.Size = new System.Drawing.Size(296, 27);
 			this.btnMode7.TabIndex = 6;
 			this.btnMode7.Tag = 7;
 			this.btnMode7.Text = "Расшифровка файлов  и проверка подписи";
@@ -139,7 +139,7 @@ namespace CryptEC
 			// 
 			this.TEUserName.Location = new System.Drawing.Point(112, 273);
 			this.TEUserName.Name = "TEUserName";
-			this.TEUserName.Size = new System.Drawing.Size(160, 20);
+			this.TEUserName.Size = new System.Drawing.Size(196, 20);
 			this.TEUserName.TabIndex = 9;
 			// 
 			// label2
@@ -154,12 +154,12 @@ namespace CryptEC
 			// 
 			this.TESerNum.Location = new System.Drawing.Point(112, 299);
 			this.TESerNum.Name = "TESerNum";
-			this.TESerNum.Size = new System.Drawing.Size(160, 20);
+			this.TESerNum.Size = new System.Drawing.Size(196, 20);
 			this.TESerNum.TabIndex = 11;
 			// 
 			// btnRegister
 			// 
-			this.btnRegister.Location = new System.Drawing.Point(152, 326);
+			this.btnRegister.Location = new System.Drawing.Point(188, 326);
 			this.btnRegister.Name = "btnRegister";
 			this.btnRegister.Size = new System.Drawing.Size(120, 23);
 			this.btnRegister.TabIndex = 12;
@@ -170,7 +170,7 @@ namespace CryptEC
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-			this.ClientSize = new System.Drawing.Size(284, 361);
+			this.ClientSize = new System.Drawing.Size(320, 361);
 			this.Controls.Add(this.btnMode1);
 			this.Controls.Add(this.btnMode2);
 			this.Controls.Add(this.btnMode3);
