@@ -1228,9 +1228,9 @@ namespace CryptEC
 		private string ExecRename(string fname)
 		{
 			string result = fname;
-			// Seeds the save dialog with the existing file's path and name so the user can pick
+			// Seeds the save dialog with the existing file's folder and name so the user can pick
 			// another one.
-			saveFD.InitialDirectory = System.IO.Path.GetFullPath(fname);
+			saveFD.InitialDirectory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(fname));
 			saveFD.FileName = System.IO.Path.GetFileName(fname);
 			if (saveFD.ShowDialog() == DialogResult.OK)
 				result = saveFD.FileName;
@@ -1307,11 +1307,11 @@ namespace CryptEC
 						}
 						
 						// Zipping replaces destname with destname + ".zip", because ZipFile
-						// deletes its input. So filedest gains ".zip", e.g. "a.txt.sig" becomes
-						// "a.txt.sig.zip".
+						// deletes its input once the archive is saved. So filedest then gains
+						// ".zip", e.g. "a.txt.sig" becomes "a.txt.sig.zip".
 						if (CEZip.Checked) {
-							ZipFile(destname,destname + ".zip");
-							fitem.filedest = fitem.filedest + ".zip";
+							if (ZipFile(destname,destname + ".zip"))
+								fitem.filedest = fitem.filedest + ".zip";
 						}
 					}
 					else
@@ -1431,13 +1431,13 @@ namespace CryptEC
 						if (!haserr) {
 							if (RGCodeType.SelectedIndex == 0)
 							{
-								resd = DllWrapper.EncodeToCryptoARMFormat(temp2name, destname, DllWrapper.CryptoArmEncodeMode.Signed);
+								resd = DllWrapper.EncodeToCryptoARMFormat(temp2name, destname, DllWrapper.CryptoArmEncodeMode.Encrypted);
 								try{ File.Delete(temp2name); } catch {}
 							}
 
 							if (CEZip.Checked) {
-								ZipFile(destname,destname + ".zip");
-								fitem.filedest = fitem.filedest + ".zip";
+								if (ZipFile(destname,destname + ".zip"))
+									fitem.filedest = fitem.filedest + ".zip";
 							}
 						}
 						else
@@ -1468,13 +1468,15 @@ namespace CryptEC
 				fitem.filedest  = fitem.filename + ".sig.zip.enc";
 				// The signed file gets a real name, not a GUID, because ZipFile stores the entry
 				// under the file's own name. The archive therefore contains "decl.xml.sig".
-				// ZipFile also deletes this file after zipping.
-				string temp1name = Path.Combine( BEPath.Text, fitem.filename + ".sig");
+				// It is made in a new folder, so that a file of that name in the output folder
+				// stays; ZipFile deletes it after zipping and the folder goes after the file.
+				string temp1name = Path.Combine(BEPath.Text, Guid.NewGuid().ToString(), fitem.filename + ".sig");
 				string temp2name = Path.Combine( BEPath.Text, Guid.NewGuid().ToString());
 				string destname = Path.Combine( BEPath.Text, fitem.filedest);
 
 				try
 				{
+					Directory.CreateDirectory(Path.GetDirectoryName(temp1name));
 					int resd = DllWrapper.SignMessageWrapper("MY",
 						sert.GetCertHash(), Path.Combine(fitem.path,fitem.filename) ,
 						temp1name,
@@ -1554,6 +1556,7 @@ namespace CryptEC
 					fitem.state = 1;
 					fitem.errmessage = dllerr;
 				}
+				try{ Directory.Delete(Path.GetDirectoryName(temp1name), true); } catch {}
 
 				prog++;
 				fres.Refresh(prog);
@@ -1624,8 +1627,8 @@ namespace CryptEC
 						
 						if (CEZip.Checked) 
 						{
-							ZipFile(destname,destname + ".zip");
-							fitem.filedest = fitem.filedest + ".zip";
+							if (ZipFile(destname,destname + ".zip"))
+								fitem.filedest = fitem.filedest + ".zip";
 						}
 					}
 					else
@@ -1937,7 +1940,7 @@ namespace CryptEC
 
 		}
 		
-		private void ZipFile(string Fname, string zipfilename)
+		private bool ZipFile(string Fname, string zipfilename)
 		{
 			try
 			{
@@ -1956,11 +1959,13 @@ namespace CryptEC
 			catch (Exception ex)
 			{
 				MessageBox.Show("exception: " + ex);
+				return false;
 			}
 			
-			// The source is deleted after zipping, whether or not Save succeeded. Callers rely on
-			// this so that only the .zip stays next to the output.
+			// The source is deleted only after Save succeeded, so that only the .zip stays next
+			// to the output; when Save fails the source is kept.
 			try {File.Delete(Fname); } catch {}
+			return true;
 		}
 		
 		private void welcomeWizardPage1_PageValidating(object sender, DevExpress.XtraWizard.WizardPageValidatingEventArgs e)

@@ -135,6 +135,9 @@ namespace CryptoDllMarshallNew
                 );
             if (certContextPointer == IntPtr.Zero)
             {
+                certStore.Dispose();
+                certHashHandle.Dispose();
+                certIDHandle.Dispose();
                 return null;
             }
 
@@ -219,15 +222,20 @@ namespace CryptoDllMarshallNew
             }
 
             IntPtr[] recipientCerts = new IntPtr[Certs.Count];
+            // The contexts are freed once the library has used them, or when a lookup fails.
+            UnmanagedHandle<IntPtr>[] recipientHandles = new UnmanagedHandle<IntPtr>[Certs.Count];
 
             for (int i = 0; i < Certs.Count; i++)
             {
                 UnmanagedHandle<IntPtr> recipientCert = GetCertContextFromHash(Certs[i].CertHash, Certs[i].StoreName);
                 if (recipientCert == null)
                 {
+                    for (int j = 0; j < i; j++)
+                        recipientHandles[j].Dispose();
                     ErrMsg = "Fail to marshal ErrMsg parametr";
                     return 0;
                 }
+                recipientHandles[i] = recipientCert;
                 recipientCerts[i] = (IntPtr)recipientCert;
             }
 
@@ -286,6 +294,8 @@ namespace CryptoDllMarshallNew
                 IntPtr pErrMsgTmpIPointer = (IntPtr)Marshal.PtrToStructure(pErrMsgPointer, typeof(IntPtr));//Allocated memory must be freed.
                 Marshal.FreeBSTR(pErrMsgTmpIPointer);
                 Marshal.FreeHGlobal(pErrMsgPointer);
+                foreach (UnmanagedHandle<IntPtr> recipientHandle in recipientHandles)
+                    recipientHandle.Dispose();
             }
         }
 

@@ -81,6 +81,10 @@ namespace CryptoDllMarshallNew
 				out_flags, 
 				(IntPtr)certidbufferhandle, 
 				IntPtr.Zero);
+			if (hCertCtx == IntPtr.Zero)
+			{
+				throw new Exception("CertFindCertificateInStore fails");
+			}
 			UnmanagedHandle<IntPtr> certctxhandle = new UnmanagedHandle<IntPtr>(new CloseHandleAction<IntPtr>(Win32Api.CertFreeCertificateContext), hCertCtx);
 			storehandle = null;
 			databufferhandle = null;
@@ -97,6 +101,7 @@ namespace CryptoDllMarshallNew
 			IntPtr strBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(buff));
 			int resss = DllWrapper.EncryptMessage(certs, 1, @"c:\SOURCE\CryptoArm\Test\input.msg", @"c:\SOURCE\CryptoArm\Test\1input.enc", strBuffer,
 				null, null);
+			Marshal.FreeHGlobal(strBuffer);
 			Console.WriteLine(resss);
 
 			string szExplanation;

@@ -123,9 +123,9 @@ namespace TalneTro
 			public CERT_PUBLIC_KEY_INFO SubjectPublicKeyInfo;
 
 			[MarshalAs(UnmanagedType.Struct)]
-			public CRYPT_OBJID_BLOB IssuerUniqueId;
+			public CRYPT_BIT_BLOB IssuerUniqueId;
 			[MarshalAs(UnmanagedType.Struct)]
-			public CRYPT_OBJID_BLOB SubjectUniqueId;
+			public CRYPT_BIT_BLOB SubjectUniqueId;
 
 			public uint cExtension;
 			public IntPtr rgExtension;
@@ -164,7 +164,7 @@ namespace TalneTro
 			public IntPtr rgUnprotectedAttr;
 
 		};
-		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate bool PFN_CMSG_STREAM_OUTPUT(IntPtr pvArg, IntPtr pbData, uint cbData, bool fFinal);
 
 		/// <summary>

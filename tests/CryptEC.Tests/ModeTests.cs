@@ -195,12 +195,15 @@ namespace CryptEC.Tests
 		}
 
 		[Fact]
-		public void Mode6EncryptsAZipOfTheSignedDeclaration()
+		public void Mode6EncryptsAZipOfTheSignedDeclarationAndKeepsAFileOfTheSignedName()
 		{
+			File.WriteAllText(doc + ".sig", "прежняя подпись");
 			FilesItem f = Run(6, doc);
 
 			Assert.Equal(0, f.state);
 			Assert.Equal("doc.txt.sig.zip.enc", f.filedest);
+			Assert.Equal("прежняя подпись", File.ReadAllText(doc + ".sig"));
+			Assert.Empty(Directory.GetDirectories(dir));
 			ZippedOnly(Decrypted(Path.Combine(dir, f.filedest)), "doc.txt.sig", Path.Combine(dir, "x"));
 			Assert.Equal(content, Verified(Path.Combine(dir, "x", "doc.txt.sig")));
 		}

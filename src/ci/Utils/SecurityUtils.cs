@@ -134,12 +134,13 @@ namespace ci.Utils
             {
                 if (ext.Oid.Value == "2.5.29.35")
                 {
-                    // Format(false) gives single-line text; everything after the first '=' with
+                    // Format(false) gives single-line text; what follows the first '=' up to the
+                    // next ',' (where the issuer and serial number of the extension begin) with
                     // spaces removed is taken as the key id, so the result depends on the
                     // platform's formatting of this extension. If there is no '=', IndexOf gives
                     // -1 and the whole text is kept.
                     string sTemp = ext.Format(false);
-                    s = sTemp.Substring(sTemp.IndexOf('=') + 1).Replace(" ", string.Empty);
+                    s = sTemp.Substring(sTemp.IndexOf('=') + 1).Split(',')[0].Replace(" ", string.Empty);
                     break;
                 }
             }
@@ -789,9 +790,9 @@ namespace ci.Utils
             }
             catch (Exception ex)
             {
-                // Only the inner exception is kept, so when the caught exception has none the
-                // original cause is lost.
-                throw new Exception("Произошла ошибка при импорте сертификата.", ex.InnerException);
+                // The caught exception is kept as the inner exception, so the original cause
+                // reaches the caller.
+                throw new Exception("Произошла ошибка при импорте сертификата.", ex);
             }
             finally
             {
