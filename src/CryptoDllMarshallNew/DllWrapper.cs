@@ -91,10 +91,10 @@ namespace CryptoDllMarshallNew
             UnmanagedHandle<IntPtr> certContext = null;
 
             IntPtr storeHandle = Win32Api.CertOpenStore(
-                new IntPtr(10),
+                new IntPtr((int)Win32Api.CertStoreProvider.CERT_STORE_PROV_SYSTEM),
                 0,
                 IntPtr.Zero,
-                65536,
+                (int)Win32Api.CertStoreHigh.CERT_SYSTEM_STORE_CURRENT_USER,
                 storeName
                 );
             if (storeHandle == IntPtr.Zero)
@@ -114,11 +114,9 @@ namespace CryptoDllMarshallNew
             Win32Api.CERT_ID certID = new Win32Api.CERT_ID();
             certID.dwIdChoice = 3;
             certID.KeyId = certHashBlob;
-            int x = 0x10;
-            int y = 0x10;
-            // 0x10 << 0x10 = 0x100000 (1048576), which is the find type passed to
-            // CertFindCertificateInStore.
-            int dwFindType = x << y;
+            // 0x10 << 0x10 = 0x100000 (1048576), CERT_FIND_CERT_ID, which is the find type passed
+            // to CertFindCertificateInStore.
+            int dwFindType = 0x10 << 0x10;
             IntPtr certIDPointer = Marshal.AllocHGlobal(Marshal.SizeOf(certID));//Allocated memory must be freed.
             UnmanagedHandle<IntPtr> certIDHandle = new UnmanagedHandle<IntPtr>(new CloseHandleAction<IntPtr>(new CloseHandleAction<IntPtr>.MarshalFreeHandleDelegateAction<IntPtr>(Marshal.FreeHGlobal)), certIDPointer);
             // fDeleteOld is false because the block was just allocated and holds no earlier
@@ -127,7 +125,7 @@ namespace CryptoDllMarshallNew
 
             IntPtr certContextPointer = Win32Api.CertFindCertificateInStore(
                 (IntPtr)certStore,
-                65537,
+                Win32Api.X509_ASN_ENCODING | Win32Api.PKCS_7_ASN_ENCODING,
                 0,
                 dwFindType,
                 (IntPtr)certIDHandle,

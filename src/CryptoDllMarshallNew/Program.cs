@@ -72,8 +72,8 @@ namespace CryptoDllMarshallNew
 			certid.KeyId = hashblob;
 			int out_enctype = Win32Api.X509_ASN_ENCODING | Win32Api.PKCS_7_ASN_ENCODING;
 			int out_flags = 16 << 16; // CERT_FIND_CERT_ID
-			IntPtr pCertld = Marshal.AllocHGlobal(Marshal.SizeOf(certid));
-			UnmanagedHandle<IntPtr> certidbufferhandle = new UnmanagedHandle<IntPtr>(new CloseHandleAction<IntPtr>(Marshal.FreeHGlobal), pCertld);
+			IntPtr pCertId = Marshal.AllocHGlobal(Marshal.SizeOf(certid));
+			UnmanagedHandle<IntPtr> certidbufferhandle = new UnmanagedHandle<IntPtr>(new CloseHandleAction<IntPtr>(Marshal.FreeHGlobal), pCertId);
 			Marshal.StructureToPtr(certid, (IntPtr)certidbufferhandle, false);
 			IntPtr hCertCtx = Win32Api.CertFindCertificateInStore((IntPtr)storehandle,
 				out_enctype, 
