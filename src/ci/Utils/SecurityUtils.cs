@@ -10,7 +10,6 @@ namespace ci.Utils
     
     public static class SecurityUtils
     {
-        private const string publicKeyAlgoritm = "1.2.643.2.2.19";                      // Алгоритм публичного ключа ГОСТ Р 34.10-2001
         private const string cntEmailUsage = "1.3.6.1.5.5.7.3.4";                       // Сетификат электронной почты
 
 
@@ -299,8 +298,7 @@ namespace ci.Utils
         /// <returns></returns>
         public static string GetName(X509Certificate2 cert)
         {
-            string value = cert.SubjectName.Name;
-            return value;
+            return cert.SubjectName.Name;
         }
 
         /// <summary>
@@ -814,7 +812,6 @@ namespace ci.Utils
             bool haveEMailUsage = false;
             string errorText = string.Format("Сертификат {0} не прошел следующие проверки: ", cert.GetNameInfo(X509NameType.SimpleName, false));
 
-            X509EnhancedKeyUsageExtension x509eku = new X509EnhancedKeyUsageExtension();
             // Inverted flag: true means the e-mail protection usage has not been found yet. A
             // certificate with no enhanced key usage extension therefore fails this check.
             haveEMailUsage = true;
@@ -837,11 +834,10 @@ namespace ci.Utils
                 errorText = string.Format("{0} {1};", errorText, "защита электронной почты");
             valid &= !haveEMailUsage;
 
-            DateTime res;
             // The bounds are compared in UTC, so the local time zone does not move the validity
             // window.
-            if ((res = cert.NotAfter).ToUniversalTime() < DateTime.Now.ToUniversalTime() ||
-                (res = cert.NotBefore).ToUniversalTime() > DateTime.Now.ToUniversalTime())
+            if (cert.NotAfter.ToUniversalTime() < DateTime.Now.ToUniversalTime() ||
+                cert.NotBefore.ToUniversalTime() > DateTime.Now.ToUniversalTime())
             {
                 errorText = string.Format("{0} {1};", errorText, "по времени");
                 valid = false;
@@ -853,7 +849,7 @@ namespace ci.Utils
                 valid = false;
             }
 
-            if (cert.PublicKey.Oid.Value != publicKeyAlgoritm)
+            if (cert.PublicKey.Oid.Value != AlgPublicKeyCryptoPro)
             {
                 errorText = string.Format("{0} {1};", errorText, "алгоритм открытого ключа не ГОСТ Р 34.10-2001");
                 valid = false;
