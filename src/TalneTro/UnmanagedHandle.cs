@@ -19,7 +19,7 @@ namespace TalneTro
 	}
 
 	/// <summary>
-	/// Implementation of deterministic code release for work with unmanaged pointers into MagicDLL.dll
+	/// Implementation of deterministic code release for work with unmanaged pointers into crypt32.dll
 	/// </summary>
 	/// <typeparam name="T">расчет в Marshall идет только с использованием числовой кодировки, т.е. может быть
 	/// <see cref="int"/>, <see cref="long"/>, <see cref="short"/>, или <see cref="IntPtr"/>. Иначе System.ArgumentException("Type passed to Value property is not Int16, Int32, Int64, IntPtr or 64-bit integer enumeration.")</typeparam>
